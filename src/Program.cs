@@ -47,7 +47,7 @@ public partial class MainWindow : Window
         Height = 900;
         Position = new PixelPoint(40, 40);
         await Settle(800);
-        if (picture is not null) await FormCheckAsync(folder, picture); else await PdfTourAsync(folder);
+        if (picture is not null) await FormCheckAsync(folder, picture); else await TakeVisualTourAsync(folder);
     }
 
     private async Task FormCheckAsync(string folder, string form)
