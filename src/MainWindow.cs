@@ -116,15 +116,15 @@ public partial class MainWindow
         UpdatePageUi();
         await Shot(folder, "03-measure");
 
-        // Each bay is a 0.3 by 0.3 ellipse centred on its point, offset 0.15 either way.
+        // Each bay is a 0.3 by 0.3 m ellipse centred on its point, offset 0.15 m either way.
         var bays = new[]
         {
             M(1.8, 1.4), M(5.2, 1.4), M(1.8, 3.7), M(5.2, 3.7), M(3.4, 7.1), M(9.5, 3.5)
-        }.Select(p => TourMarkup(MarkupKind.Ellipse, p + new Vector(-0.15, -0.15), p + new Vector(0.15, 0.15), "#E53935", 1.5));
+        }.Select(p => TourMarkup(MarkupKind.Ellipse, p + new Vector(-0.15, -0.15) * PlanScale, p + new Vector(0.15, 0.15) * PlanScale, "#E53935", 1.5));
         var bayFamilies = new[]
         {
             M(0.5, 2.5), M(6.6, 4.5), M(11.5, 1.2)
-        }.Select(p => TourMarkup(MarkupKind.Rectangle, p + new Vector(-0.15, -0.15), p + new Vector(0.15, 0.15), "#8E24AA", 1.5));
+        }.Select(p => TourMarkup(MarkupKind.Rectangle, p + new Vector(-0.15, -0.15) * PlanScale, p + new Vector(0.15, 0.15) * PlanScale, "#8E24AA", 1.5));
         // Measurements are kept alongside the count markers so both appear in the count
         // screenshot.
         TourMarkups([livingRoom, bedOne, counted, .. bays, .. bayFamilies]);

@@ -87,6 +87,7 @@ public static class MarkupPdf
         foreach (var m in markups)
         {
             var annot = new PdfDictionary(doc);
+            doc.Internals.AddObject(annot);
             var all = new[] { m.A, m.B }.Concat(m.Points ?? []).Concat(m.Bends ?? []).ToList();
             var margin = m.Width + (m.Kind is MarkupKind.Text or MarkupKind.Callout or MarkupKind.Cloud ? m.FontSize * 12 : 2);
             annot.Elements.SetName("/Type", "/Annot");
@@ -147,7 +148,6 @@ public static class MarkupPdf
             if (m.Field is { } field) WriteField(doc, annot, m, field);
             else annot.Elements["/Contents"] = Text(m.Text);
             if (m.Field is not { Foreign: true }) annot.Elements[MarkupKey] = Text(JsonSerializer.Serialize(m, Json));
-            doc.Internals.AddObject(annot);
             Array(doc, page, "/Annots").Elements.Add(annot.Reference!);
         }
     }
@@ -178,7 +178,6 @@ public static class MarkupPdf
         font.Elements.SetName("/Type", "/Font");
         font.Elements.SetName("/Subtype", "/Type1");
         font.Elements.SetName("/BaseFont", "/Helvetica");
-        doc.Internals.AddObject(widget);
         Array(doc, form, "/Fields").Elements.Add(widget.Reference!);
     }
 
