@@ -94,11 +94,11 @@ public partial class MainWindow : Window
 
     private int? _selected;
 
-    private ImmutableList<Markup> MarkupsFor(int page) => _markups.GetValueOrDefault(page) ?? [];
+    internal ImmutableList<Markup> MarkupsFor(int page) => _markups.GetValueOrDefault(page) ?? [];
 
     private double? ScaleOf(int page) => _scales.TryGetValue(page, out var scale) ? scale : null;
 
-    private void RefreshMarkups()
+    internal void RefreshMarkups()
     {
         for (int i = 0; i < _frames.Count; i++)
         {
@@ -116,7 +116,7 @@ public partial class MainWindow : Window
         RefreshMarkups();
     }
 
-    private void ToggleMarkupList()
+    internal void ToggleMarkupList()
     {
         MarkupPanel.IsVisible = !MarkupPanel.IsVisible;
         if (MarkupPanel.IsVisible) FillMarkupList();
@@ -144,7 +144,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Shows the form field tools when the setting is on.</summary>
-    private void ApplyFormTools()
+    internal void ApplyFormTools()
     {
         foreach (var name in new[] { "FormToolsSeparator", "TextFieldButton", "CheckboxFieldButton", "RadioFieldButton", "DropdownFieldButton", "DateFieldButton", "SignatureFieldButton" })
             this.Get<Control>(name).IsVisible = _settings.FormTools;
@@ -160,7 +160,7 @@ public partial class MainWindow : Window
     /// Copies a markup, with a new id, to every other page, at the same offset from the corner the
     /// anchor names: pages of the same size get it in the same place.
     /// </summary>
-    private void CopyToEveryPage(int page, int id, PageAnchor anchor)
+    internal void CopyToEveryPage(int page, int id, PageAnchor anchor)
     {
         var original = MarkupsFor(page).Single(m => m.Id == id);
         var from = _pageSizes[page];
@@ -204,7 +204,7 @@ public partial class MainWindow : Window
     /// The pages with their markups drawn in, rendered at dpi (in grey when grayscale); dithering
     /// is handed to Skia as the pages are drawn out. Measured texts are left in page units.
     /// </summary>
-    private static async Task<IReadOnlyList<SKBitmap>> RegularRenderAsync(byte[] bytes, IReadOnlyList<PageEntry> layout,
+    internal static async Task<IReadOnlyList<SKBitmap>> RegularRenderAsync(byte[] bytes, IReadOnlyList<PageEntry> layout,
         IReadOnlyDictionary<int, ImmutableList<Markup>> markups, bool grayscale, string? password, int dpi, bool dithering)
     {
         var stamped = await MarkupPdf.StampAsync(bytes, layout, markups, ImmutableDictionary<int, double>.Empty, password);

@@ -60,11 +60,11 @@ internal sealed class PageFrame : Panel
 
 public partial class MainWindow
 {
-    private Settings _settings = Settings.Load();
+    internal Settings _settings = Settings.Load();
     private Document _doc = new("", [], null);
     private ImmutableList<PageEntry> _layout { get => _doc.Layout; set => _doc.Layout = value; }
-    private ImmutableDictionary<int, ImmutableList<Markup>> _markups { get => _doc.Markups; set => _doc.Markups = value; }
-    private ImmutableDictionary<int, double> _scales { get => _doc.Scales; set => _doc.Scales = value; }
+    internal ImmutableDictionary<int, ImmutableList<Markup>> _markups { get => _doc.Markups; set => _doc.Markups = value; }
+    internal ImmutableDictionary<int, double> _scales { get => _doc.Scales; set => _doc.Scales = value; }
     private IReadOnlyList<Size> _pageSizes = [];
     private readonly List<PageFrame> _frames = [];
     private int _nextMarkupId = 1, _currentPage, _renderGeneration, _toastGeneration;
@@ -245,7 +245,7 @@ public partial class MainWindow
     }
 
     /// <summary>Zoom 1 is 100%. Around is the point of the view that stays put, the view's centre when null; keepFit keeps the fit mode.</summary>
-    private void SetZoom(double zoom, Point? around, bool keepFit)
+    internal void SetZoom(double zoom, Point? around, bool keepFit)
     {
         if (!keepFit) _fit = FitMode.None;
         zoom = Math.Clamp(zoom, 0.1, 4);
@@ -260,7 +260,7 @@ public partial class MainWindow
         Dispatcher.UIThread.Post(() => Scroller.Offset = offset, DispatcherPriority.Loaded);
     }
 
-    private void SetFit(FitMode fit)
+    internal void SetFit(FitMode fit)
     {
         _fit = fit;
         ApplyFit();
@@ -279,7 +279,7 @@ public partial class MainWindow
 
     private double FrameTop(int index) => 24 + _frames.Take(index).Sum(f => f.Height + 18);
 
-    private void GoToPage(int index)
+    internal void GoToPage(int index)
     {
         if (_frames.Count == 0) return;
         _currentPage = Math.Clamp(index, 0, _frames.Count - 1);

@@ -133,7 +133,7 @@ public partial class MainWindow : Window
     private static Point M(double x, double y) => new(170 + x * PlanScale, 130 + y * PlanScale);
 
     /// <summary>A one-page building permit form with text, dropdown, checkbox and multi-line fields.</summary>
-    private static byte[] SampleForm()
+    internal static byte[] SampleForm()
     {
         // The canvas takes the page height, 841.89 pt, which is A4 portrait like the page added
         // below (595.28 x 841.89).
@@ -216,7 +216,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>A two-page A3-landscape house plan: the ground floor and the north elevation.</summary>
-    private static byte[] SamplePlan()
+    internal static byte[] SamplePlan()
     {
         string PlanContent()
         {

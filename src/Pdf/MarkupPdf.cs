@@ -221,7 +221,7 @@ public static class MarkupPdf
             var page = doc.Pages[i];
             if (page.Elements.ContainsKey(ScaleKey))
             {
-                scales = scales.SetItem(i, page.Elements.GetReal(ScaleKey));
+                scales = scales.SetItem(i, double.Parse(page.Elements.GetString(ScaleKey), CultureInfo.InvariantCulture));
                 page.Elements.Remove(ScaleKey);
             }
             foreach (var annot in Annotations(page).ToList())
@@ -427,7 +427,8 @@ public static class PdfEditor
         {
             var source = layout[i].Source;
             double? scale = scales.TryGetValue(source, out var s) ? s : null;
-            if (scale is not null) doc.Pages[i].Elements.SetReal(MarkupPdf.ScaleKey, s);
+            // Kept as text: a PDF real would round the scale.
+            if (scale is not null) doc.Pages[i].Elements.SetString(MarkupPdf.ScaleKey, s.ToString("R", CultureInfo.InvariantCulture));
             MarkupPdf.Write(doc, doc.Pages[i], i, markups.GetValueOrDefault(source) ?? [], scale, DistanceUnit.Millimetres, null);
         }
         return MarkupPdf.Save(doc);
