@@ -1,0 +1,66 @@
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
+
+namespace PdfTool.Tests;
+
+public class UpdateTests
+{
+    private static void Point(string url, DateTime? lastCheck) =>
+        new Settings { UpdateUrl = url, LastUpdateCheck = lastCheck }.Save();
+
+    [AvaloniaFact]
+    public async Task A_newer_version_on_the_website_is_offered_once_a_day()
+    {
+        using var site = await Site.StartAsync(TestApp.RepoFolder("stubs/update-site"));
+        Point(site.Url + "version.json", null);
+        var window = new MainWindow();
+        window.Show();
+        var check = window.CheckForUpdatesLaterAsync();
+        Window? dialog = null;
+        for (int i = 0; i < 300 && dialog is null; i++)
+        {
+            await Task.Delay(100);
+            dialog = window.OwnedWindows.FirstOrDefault();
+        }
+        Assert.NotNull(dialog);
+        Assert.Equal("A newer version is out", dialog.Title);
+        var later = dialog.GetVisualDescendants().OfType<Button>().Single(b => (string?)b.Content == "Later");
+        later.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await check.WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.False(dialog.IsVisible);
+        var checkedAt = Settings.Load().LastUpdateCheck;
+        Assert.NotNull(checkedAt);
+        // Within the interval it doesn't ask again: a dialog would keep the check from ending.
+        var again = new MainWindow();
+        again.Show();
+        await again.CheckForUpdatesLaterAsync().WaitAsync(TimeSpan.FromSeconds(20));
+        Assert.Empty(again.OwnedWindows);
+        Assert.Equal(checkedAt, Settings.Load().LastUpdateCheck);
+    }
+
+    [AvaloniaFact]
+    public async Task The_same_version_or_no_website_shows_nothing()
+    {
+        var folder = TestApp.Folder("site");
+        File.WriteAllText(Path.Combine(folder, "version.json"), $$"""{"version": "{{Edition.Version}}", "page": "https://127.0.0.1/"}""");
+        string url;
+        using (var site = await Site.StartAsync(folder))
+        {
+            url = site.Url + "version.json";
+            Point(url, null);
+            var window = new MainWindow();
+            window.Show();
+            await window.CheckForUpdatesLaterAsync().WaitAsync(TimeSpan.FromSeconds(20));
+            Assert.Empty(window.OwnedWindows);
+            Assert.NotNull(Settings.Load().LastUpdateCheck);
+        }
+        // With the website gone the check says nothing and will try again next time.
+        Point(url, null);
+        var offline = new MainWindow();
+        offline.Show();
+        await offline.CheckForUpdatesLaterAsync().WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.Empty(offline.OwnedWindows);
+        Assert.Null(Settings.Load().LastUpdateCheck);
+    }
+}
