@@ -167,7 +167,11 @@ public partial class MainWindow : Window
         foreach (var other in _layout.Select(e => e.Source).Distinct().Where(p => p != page))
         {
             var to = _pageSizes[other];
-            var by = anchor switch { _ => new Vector(to.Width - from.Width, to.Height - from.Height) };
+            var by = anchor switch
+            {
+                PageAnchor.BottomRight => new Vector(to.Width - from.Width, to.Height - from.Height),
+                _ => throw new ArgumentOutOfRangeException(nameof(anchor)),
+            };
             Point Move(Point p) => p + by;
             var copy = original with
             {

@@ -137,7 +137,7 @@ public static class MarkupPdf
             {
                 var format = new PdfDictionary(doc);
                 format.Elements.SetName("/Type", "/NumberFormat");
-                format.Elements.SetString("/U", unit switch { _ => "mm" });
+                format.Elements.SetString("/U", unit switch { DistanceUnit.Millimetres => "mm", _ => throw new ArgumentOutOfRangeException(nameof(unit)) });
                 format.Elements.SetReal("/C", s);
                 var measure = Dictionary(doc, annot, "/Measure");
                 measure.Elements.SetName("/Type", "/Measure");

@@ -1,4 +1,8 @@
 using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Input.Raw;
+using Avalonia.Platform.Storage;
 using PdfSharp.Pdf.IO;
 using PdfTool.Pdf;
 
@@ -35,6 +39,37 @@ public class StartAndViewTests
         Assert.StartsWith("Couldn't open notes.pdf", window.Get<TextBlock>("ToastText").Text);
         Assert.True(window.Get<Control>("EmptyState").IsVisible);
         Assert.Empty(window.Get<StackPanel>("Pages").Children);
+    }
+
+    /// <summary>A file the way a drop hands it over: only its path is asked for.</summary>
+    public class DroppedFile : System.Reflection.DispatchProxy
+    {
+        public string Path = "";
+
+        protected override object? Invoke(System.Reflection.MethodInfo? method, object?[]? args) => method!.Name switch
+        {
+            "get_Path" => new Uri(Path),
+            "get_Name" => System.IO.Path.GetFileName(Path),
+            _ => throw new NotSupportedException(method.Name),
+        };
+    }
+
+    [AvaloniaFact]
+    public async Task A_pdf_dropped_on_the_window_opens()
+    {
+        var path = System.IO.Path.Combine(TestApp.Folder("in"), "plan.pdf");
+        File.WriteAllBytes(path, MainWindow.SamplePlan());
+        var file = System.Reflection.DispatchProxy.Create<IStorageFile, DroppedFile>();
+        ((DroppedFile)(object)file).Path = path;
+        var data = new DataTransfer();
+        data.Add(DataTransferItem.CreateFile(file));
+        var window = new MainWindow();
+        window.Show();
+        window.DragDrop(new(700, 400), RawDragEventType.DragEnter, data, DragDropEffects.Copy);
+        window.DragDrop(new(700, 400), RawDragEventType.Drop, data, DragDropEffects.Copy);
+        for (int i = 0; i < 50 && window.Get<StackPanel>("Pages").Children.Count == 0; i++) await Task.Delay(100);
+        Assert.Equal(2, window.Get<StackPanel>("Pages").Children.Count);
+        Assert.Equal("plan.pdf – PDF Tool", window.Title);
     }
 
     [AvaloniaFact]
