@@ -224,12 +224,13 @@ public static class MarkupPdf
                 scales = scales.SetItem(i, double.Parse(page.Elements.GetString(ScaleKey), CultureInfo.InvariantCulture));
                 page.Elements.Remove(ScaleKey);
             }
-            foreach (var annot in Annotations(page).ToList())
+            var annots = page.Elements.GetArray("/Annots");
+            for (int j = 0; annots is not null && j < annots.Elements.Count; j++)
             {
-                if (Read(annot, page.Height.Point) is not { } markup) continue;
+                if (annots.Elements.GetDictionary(j) is not { } annot || Read(annot, page.Height.Point) is not { } markup) continue;
                 found.Add((i, markup));
                 removed.Add(annot);
-                page.Elements.GetArray("/Annots")!.Elements.Remove(annot.Reference!);
+                annots.Elements.RemoveAt(j--);
             }
         }
         if (doc.Internals.Catalog.Elements.GetDictionary("/AcroForm")?.Elements.GetArray("/Fields") is { } fields)
