@@ -89,7 +89,8 @@ public static class MarkupPdf
             var annot = new PdfDictionary(doc);
             doc.Internals.AddObject(annot);
             var all = new[] { m.A, m.B }.Concat(m.Points ?? []).Concat(m.Bends ?? []).ToList();
-            var margin = m.Width + (m.Kind is MarkupKind.Text or MarkupKind.Callout or MarkupKind.Cloud ? m.FontSize * 12 : 2);
+            // A field's rectangle is its box; other annotations' take in their line width and text.
+            var margin = m.Kind == MarkupKind.Field ? 0 : m.Width + (m.Kind is MarkupKind.Text or MarkupKind.Callout or MarkupKind.Cloud ? m.FontSize * 12 : 2);
             annot.Elements.SetName("/Type", "/Annot");
             annot.Elements.SetName("/Subtype", m.Kind switch
             {

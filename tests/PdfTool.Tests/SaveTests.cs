@@ -68,7 +68,8 @@ public class SaveTests
             Assert.Equal(10, doc.Internals.Catalog.Elements.GetDictionary("/AcroForm")!.Elements.GetArray("/Fields")!.Elements.Count);
         var back = MarkupPdf.Strip(saved).Markups[0];
         foreach (var field in filled)
-            Assert.Contains(back, b => b.Field!.Foreign && b.Field.Name == field.Field!.Name && b.Text == field.Text && b.Field.Type == field.Field.Type);
+            Assert.Contains(back, b => b.Field!.Foreign && b.Field.Name == field.Field!.Name && b.Text == field.Text && b.Field.Type == field.Field.Type
+                && Point.Distance(b.A, field.A) < 0.001 && Point.Distance(b.B, field.B) < 0.001);
         Assert.Equivalent(date, back.Single(b => !b.Field!.Foreign), strict: true);
     }
 
