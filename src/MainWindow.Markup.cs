@@ -212,10 +212,10 @@ public partial class MainWindow : Window
         IReadOnlyDictionary<int, ImmutableList<Markup>> markups, bool grayscale, string? password, int dpi, bool dithering)
     {
         var stamped = await MarkupPdf.StampAsync(bytes, layout, markups, ImmutableDictionary<int, double>.Empty, password);
-        return await Task.Run(() => Enumerable.Range(0, layout.Count).Select(i =>
+        return await Task.Run(() => PDFtoImage.Conversion.ToImages(stamped, password,
+            new PDFtoImage.RenderOptions { Dpi = dpi, WithAnnotations = true, BackgroundColor = SKColors.White, Grayscale = grayscale }).Select(page =>
         {
-            using var page = PDFtoImage.Conversion.ToImage(stamped, i, password,
-                new PDFtoImage.RenderOptions { Dpi = dpi, WithAnnotations = true, BackgroundColor = SKColors.White, Grayscale = grayscale });
+            using var _ = page;
             var drawn = new SKBitmap(page.Info);
             using var canvas = new SKCanvas(drawn);
             using var paint = new SKPaint { IsDither = dithering };

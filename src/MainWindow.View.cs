@@ -161,7 +161,8 @@ public partial class MainWindow
             {
                 var (pdf, markups, scales) = MarkupPdf.Strip(bytes);
                 var sizes = Conversion.GetPageSizes(pdf).Select(s => new Size(s.Width, s.Height)).ToList();
-                var thumbs = sizes.Select((s, i) => new ThumbItem(i, RenderPage(pdf, i, null, 110 * 72 / s.Width))).ToList();
+                var thumbs = Conversion.ToImages(pdf, null, new PDFtoImage.RenderOptions { Width = 110, WithAspectRatio = true, BackgroundColor = SKColors.White })
+                    .Select((picture, i) => { using (picture) return new ThumbItem(i, ToBitmap(picture)); }).ToList();
                 return (pdf, markups, scales, sizes, PdfBookmark.Read(pdf, null), thumbs);
             });
             _doc = new Document(path, pdf, null)
