@@ -88,9 +88,13 @@ public static class MarkupPdf
         {
             var annot = new PdfDictionary(doc);
             doc.Internals.AddObject(annot);
+            var lines = m.Text.Split('\n');
             var all = new[] { m.A, m.B }.Concat(m.Points ?? []).Concat(m.Bends ?? []).ToList();
-            // A field's rectangle is its box; other annotations' take in their line width and text.
-            var margin = m.Kind == MarkupKind.Field ? 0 : m.Width + (m.Kind is MarkupKind.Text or MarkupKind.Callout or MarkupKind.Cloud ? m.FontSize * 12 : 2);
+            if (m.Kind is MarkupKind.Text or MarkupKind.Callout or MarkupKind.Cloud)
+                all.Add((m.Kind == MarkupKind.Text ? m.A : m.B) + new Point(TextWidth(lines, m.FontSize) + 2 * MarkupArt.Padding,
+                    lines.Length * m.FontSize * MarkupArt.LineHeight + 2 * MarkupArt.Padding));
+            // A field's rectangle is its box; other annotations' take in their line width.
+            var margin = m.Kind == MarkupKind.Field ? 0 : m.Width + 2;
             annot.Elements.SetName("/Type", "/Annot");
             annot.Elements.SetName("/Subtype", m.Kind switch
             {
@@ -109,7 +113,10 @@ public static class MarkupPdf
                 all.Max(p => p.X) + margin, height - all.Min(p => p.Y) + margin]);
             annot.Elements["/P"] = page.Reference;
             annot.Elements.SetInteger("/F", 4);
-            annot.Elements["/C"] = Numbers(doc, [m.Colour.R / 255.0, m.Colour.G / 255.0, m.Colour.B / 255.0]);
+            // Free text takes its colour from its default appearance: its /C would fill its box.
+            if (m.Kind is MarkupKind.Text or MarkupKind.Callout)
+                annot.Elements.SetString("/DA", $"/Helv {SampleCanvas.N(m.FontSize)} Tf {Colour(m.Colour)} rg");
+            else annot.Elements["/C"] = Numbers(doc, [m.Colour.R / 255.0, m.Colour.G / 255.0, m.Colour.B / 255.0]);
             if (author is not null) annot.Elements["/T"] = Text(author);
             var border = Dictionary(doc, annot, "/BS");
             border.Elements.SetReal("/W", m.Width);
@@ -123,6 +130,8 @@ public static class MarkupPdf
             {
                 case MarkupKind.Line or MarkupKind.Arrow:
                     annot.Elements["/L"] = Numbers(doc, Flat([m.A, m.B], height));
+                    if (m.Kind == MarkupKind.Arrow && m.End == LineEnd.ClosedArrow)
+                        annot.Elements["/LE"] = new PdfArray(doc, new PdfName("/None"), new PdfName("/ClosedArrow"));
                     break;
                 case MarkupKind.Cloud or MarkupKind.Area or MarkupKind.Distance:
                     annot.Elements["/Vertices"] = Numbers(doc, Flat(points, height));
@@ -340,6 +349,9 @@ public static class MarkupPdf
         return Save(doc);
     });
 
+    /// <summary>About how wide the lines are in Helvetica, whose letters average half the font size across.</summary>
+    private static double TextWidth(string[] lines, double size) => lines.Max(l => l.Length) * size * 0.5;
+
     private static string Colour(Color c) => $"{SampleCanvas.N(c.R / 255.0)} {SampleCanvas.N(c.G / 255.0)} {SampleCanvas.N(c.B / 255.0)}";
 
     /// <summary>Names a resource of the page, adding it the first time.</summary>
@@ -381,8 +393,7 @@ public static class MarkupPdf
             f.Elements.SetName("/Encoding", "/WinAnsiEncoding");
         });
         var lines = label.Text.Split('\n');
-        // Helvetica's letters average about half the font size across.
-        var width = lines.Max(l => l.Length) * label.Size * 0.5;
+        var width = TextWidth(lines, label.Size);
         var at = label.Centred ? label.At - new Vector(width / 2, 0) : label.At;
         var leading = label.Size * MarkupArt.LineHeight;
         if (label.Box > 0)
