@@ -212,8 +212,7 @@ public partial class MainWindow : Window
         IReadOnlyDictionary<int, ImmutableList<Markup>> markups, bool grayscale, string? password, int dpi, bool dithering)
     {
         var stamped = await MarkupPdf.StampAsync(bytes, layout, markups, ImmutableDictionary<int, double>.Empty, password);
-        return await Task.Run(() => PDFtoImage.Conversion.ToImages(stamped, password,
-            new PDFtoImage.RenderOptions { Dpi = dpi, WithAnnotations = true, BackgroundColor = SKColors.White, Grayscale = grayscale }).Select(page =>
+        return await Task.Run(() => PDFtoImage.Conversion.ToImages(stamped, password, PageOptions(dpi, grayscale)).Select(page =>
         {
             using var _ = page;
             var drawn = new SKBitmap(page.Info);

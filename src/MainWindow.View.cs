@@ -197,10 +197,13 @@ public partial class MainWindow
         }
     }
 
-    internal static Bitmap RenderPage(byte[] pdf, int page, string? password, double dpi, bool grayscale = false)
+    /// <summary>How pages render: at dpi on white, with what annotations the PDF keeps, in grey when grayscale.</summary>
+    internal static PDFtoImage.RenderOptions PageOptions(double dpi, bool grayscale = false) =>
+        new() { Dpi = (int)Math.Ceiling(dpi), WithAnnotations = true, BackgroundColor = SKColors.White, Grayscale = grayscale };
+
+    internal static Bitmap RenderPage(byte[] pdf, int page, string? password, double dpi)
     {
-        using var rendered = Conversion.ToImage(pdf, page, password,
-            new PDFtoImage.RenderOptions { Dpi = (int)Math.Ceiling(dpi), WithAnnotations = true, BackgroundColor = SKColors.White, Grayscale = grayscale });
+        using var rendered = Conversion.ToImage(pdf, page, password, PageOptions(dpi));
         return ToBitmap(rendered);
     }
 

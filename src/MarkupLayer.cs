@@ -29,7 +29,7 @@ internal sealed class MarkupLayer : Control
             foreach (var path in paths) Draw(context, path);
             foreach (var label in labels) Draw(context, label);
             if (markup.Id != Selected) continue;
-            var points = new[] { markup.A, markup.B }.Concat(markup.Points ?? []).Concat(markup.Bends ?? []).ToList();
+            var points = MarkupArt.AllPoints(markup);
             var box = new Rect(new Point(points.Min(p => p.X), points.Min(p => p.Y)), new Point(points.Max(p => p.X), points.Max(p => p.Y)));
             context.DrawRectangle(null, new Pen(Brushes.DodgerBlue, 1.5 / Zoom, DashStyle.Dash), box.Inflate(4 + markup.Width));
         }

@@ -147,6 +147,9 @@ public static class MarkupArt
         return pattern.Select(d => d * unit).ToArray();
     }
 
+    /// <summary>Every point that places the markup: its corners, its points and its bends.</summary>
+    public static List<Point> AllPoints(Markup m) => new[] { m.A, m.B }.Concat(m.Points ?? []).Concat(m.Bends ?? []).ToList();
+
     public static Point[] Box(Point a, Point b) => [a, new(b.X, a.Y), b, new(a.X, b.Y)];
 
     private static Point[] Ellipse(Point a, Point b)

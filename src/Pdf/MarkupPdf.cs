@@ -89,7 +89,7 @@ public static class MarkupPdf
             var annot = new PdfDictionary(doc);
             doc.Internals.AddObject(annot);
             var lines = m.Text.Split('\n');
-            var all = new[] { m.A, m.B }.Concat(m.Points ?? []).Concat(m.Bends ?? []).ToList();
+            var all = MarkupArt.AllPoints(m);
             if (m.Kind is MarkupKind.Text or MarkupKind.Callout or MarkupKind.Cloud)
                 all.Add((m.Kind == MarkupKind.Text ? m.A : m.B) + new Point(TextWidth(lines, m.FontSize) + 2 * MarkupArt.Padding,
                     lines.Length * m.FontSize * MarkupArt.LineHeight + 2 * MarkupArt.Padding));
