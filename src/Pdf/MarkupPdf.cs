@@ -145,15 +145,23 @@ public static class MarkupPdf
             }
             if (m.Kind is MarkupKind.Area or MarkupKind.Distance && scale is { } s)
             {
-                var format = new PdfDictionary(doc);
-                format.Elements.SetName("/Type", "/NumberFormat");
-                format.Elements.SetString("/U", unit switch { DistanceUnit.Millimetres => "mm", _ => throw new ArgumentOutOfRangeException(nameof(unit)) });
-                format.Elements.SetReal("/C", s);
+                PdfArray Format(string units, double factor)
+                {
+                    var format = new PdfDictionary(doc);
+                    format.Elements.SetName("/Type", "/NumberFormat");
+                    format.Elements.SetString("/U", units);
+                    format.Elements.SetReal("/C", factor);
+                    return new PdfArray(doc, format);
+                }
+                var length = unit switch { DistanceUnit.Millimetres => "mm", _ => throw new ArgumentOutOfRangeException(nameof(unit)) };
                 var measure = Dictionary(doc, annot, "/Measure");
                 measure.Elements.SetName("/Type", "/Measure");
                 measure.Elements.SetName("/Subtype", "/RL");
                 measure.Elements.SetString("/R", "1:" + Math.Round(s * 72 / 25.4).ToString(CultureInfo.InvariantCulture));
-                foreach (var key in new[] { "/X", "/D", "/A" }) measure.Elements[key] = new PdfArray(doc, format);
+                // X turns page points into the length unit; D counts in that unit, and A turns its square into m².
+                measure.Elements["/X"] = Format(length, s);
+                measure.Elements["/D"] = Format(length, 1);
+                measure.Elements["/A"] = Format("m²", 0.000001);
             }
             if (m.Field is { } field) WriteField(doc, annot, m, field);
             else annot.Elements["/Contents"] = Text(m.Text);
@@ -362,20 +370,20 @@ public static class MarkupPdf
         return name;
     }
 
-    private static string Alpha(PdfDocument doc, PdfPage page, byte alpha) =>
-        Resource(doc, page, "/ExtGState", "/PdfToolA" + alpha, state =>
+    private static string Alpha(PdfDocument doc, PdfPage page, byte fill, byte stroke) =>
+        Resource(doc, page, "/ExtGState", $"/PdfToolA{fill}_{stroke}", state =>
         {
             state.Elements.SetName("/Type", "/ExtGState");
-            state.Elements.SetReal("/ca", Math.Round(alpha / 255.0, 3));
-            state.Elements.SetReal("/CA", Math.Round(alpha / 255.0, 3));
+            state.Elements.SetReal("/ca", Math.Round(fill / 255.0, 3));
+            state.Elements.SetReal("/CA", Math.Round(stroke / 255.0, 3));
         });
 
     private static void Stamp(PdfDocument doc, PdfPage page, StringBuilder content, ArtPath path, double height)
     {
         var stroke = path.Width > 0;
         content.Append("q ").Append(Colour(path.Stroke)).Append(" RG ").Append(Colour(path.Fill ?? path.Stroke)).Append(" rg ");
-        var alpha = path.Fill is { } fill ? fill.A : path.Stroke.A;
-        if (alpha < 255) content.Append(Alpha(doc, page, alpha)).Append(" gs ");
+        var (fill, alpha) = ((path.Fill ?? path.Stroke).A, path.Stroke.A);
+        if (fill < 255 || alpha < 255) content.Append(Alpha(doc, page, fill, alpha)).Append(" gs ");
         content.Append(SampleCanvas.N(path.Width)).Append(" w ").Append(path.Dash.Length > 0 ? "0 J" : "1 J 1 j")
             .Append(" [").Append(string.Join(" ", path.Dash.Select(SampleCanvas.N))).Append("] 0 d\n");
         for (int i = 0; i < path.Points.Length; i++)

@@ -84,5 +84,20 @@ public class SaveTests
         Assert.Equal("elevation", back[0].Single().Text);
         Assert.Equal("plan", back[1].Single().Text);
         Assert.Equal(NoScales.Add(0, 17.638888888888886), backScales);
+        // Measured markups tell other readers how to convert: X from points to mm, D in mm, A from mm² to m².
+        Point[] room = [new(100, 100), new(400, 100), new(400, 300)];
+        var measured = PdfEditor.Build(MainWindow.SamplePlan(), null, Plan, ImmutableDictionary<int, ImmutableList<Markup>>.Empty.Add(0,
+            [new(3, MarkupKind.Area, room[0], room[2], Colors.Blue, 1, "Room", 12, null, room), new(4, MarkupKind.Distance, room[0], room[2], Colors.Blue, 1, "Wall", 12, null, room)]), scales.Add(0, 17.638888888888886));
+        using var doc = PdfReader.Open(new MemoryStream(measured), PdfDocumentOpenMode.Import);
+        var annots = doc.Pages[0].Elements.GetArray("/Annots")!;
+        Assert.Equal(2, annots.Elements.Count);
+        for (int i = 0; i < annots.Elements.Count; i++)
+        {
+            var measure = annots.Elements.GetDictionary(i)!.Elements.GetDictionary("/Measure")!;
+            (string, double) Format(string key) => measure.Elements.GetArray(key)!.Elements.GetDictionary(0) is { } f ? (f.Elements.GetString("/U"), f.Elements.GetReal("/C")) : default;
+            Assert.Equal(("mm", 17.6389), (Format("/X").Item1, Math.Round(Format("/X").Item2, 4)));
+            Assert.Equal(("mm", 1.0), Format("/D"));
+            Assert.Equal(("m²", 0.000001), Format("/A"));
+        }
     }
 }
