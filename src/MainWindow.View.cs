@@ -189,7 +189,8 @@ public partial class MainWindow
             RefreshMarkups();
             UpdateTitle();
             UpdatePageUi();
-            Scroller.Offset = default;
+            // After the fit's own scroll, which SetZoom posts at the same priority.
+            Dispatcher.UIThread.Post(() => Scroller.Offset = default, DispatcherPriority.Loaded);
         }
         catch (Exception ex)
         {

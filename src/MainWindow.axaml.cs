@@ -205,7 +205,9 @@ public partial class MainWindow : Window
         };
         BindResource(settingsIcon, Shape.FillProperty, "IconBrush");
         var settingsButton = ToolButton("SettingsButton", settingsIcon);
-        settingsButton.Flyout = new MenuFlyout { Placement = PlacementMode.BottomEdgeAlignedRight };
+        var checkForUpdates = Named(new MenuItem { Header = "Check for updates" }, "MenuCheckForUpdates");
+        checkForUpdates.Click += (_, _) => _ = CheckForUpdatesAsync(true);
+        settingsButton.Flyout = new MenuFlyout { Placement = PlacementMode.BottomEdgeAlignedRight, Items = { checkForUpdates } };
         rightTools.Children.Add(settingsButton);
 
         var mainTools = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2 };

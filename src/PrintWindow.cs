@@ -10,18 +10,13 @@ namespace PdfTool;
 
 /// <summary>
 /// The print dialog: the printer, the sides and the pages, with a preview of the current page drawn
-/// from the PDF that render returns. OptionA to OptionC are kept as given.
+/// from the PDF that render returns.
 /// </summary>
 public sealed class PrintWindow : Window
 {
-    public bool OptionA { get; }
-    public bool OptionB { get; }
-    public bool OptionC { get; }
-
     public PrintWindow(int pages, int current, bool optionA, bool optionB, bool optionC, string printer,
         Func<bool, Task<byte[]>> render, string? password, PrintSides sides)
     {
-        (OptionA, OptionB, OptionC) = (optionA, optionB, optionC);
         Title = "Print";
         Width = 760;
         Height = 560;

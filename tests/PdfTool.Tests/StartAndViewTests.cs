@@ -98,6 +98,25 @@ public class StartAndViewTests
     }
 
     [AvaloniaFact]
+    public async Task A_pdf_opens_at_the_top_left_of_its_first_page_whatever_was_open_before()
+    {
+        var window = await TestApp.OpenAsync(MainWindow.SampleForm());
+        var scroller = window.Get<ScrollViewer>("Scroller");
+        await Task.Delay(300);
+        Assert.NotEqual("100%", window.Get<TextBlock>("ZoomText").Text);
+        Assert.Equal(default, scroller.Offset);
+        scroller.ScrollToEnd();
+        await Task.Delay(300);
+        Assert.NotEqual(default, scroller.Offset);
+        var path = System.IO.Path.Combine(TestApp.Folder("in"), "plan.pdf");
+        File.WriteAllBytes(path, MainWindow.SamplePlan());
+        await window.OpenFileAsync(path);
+        await Task.Delay(300);
+        Assert.Equal(default, scroller.Offset);
+        Assert.Equal("1", window.Get<TextBox>("PageBox").Text);
+    }
+
+    [AvaloniaFact]
     public async Task The_outline_is_listed_under_bookmarks_and_goes_to_its_page()
     {
         using var doc = PdfReader.Open(new MemoryStream(MainWindow.SamplePlan()), PdfDocumentOpenMode.Modify);

@@ -1,4 +1,7 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.VisualTree;
 
@@ -37,6 +40,39 @@ public class UpdateTests
         await again.CheckForUpdatesLaterAsync().WaitAsync(TimeSpan.FromSeconds(20));
         Assert.Empty(again.OwnedWindows);
         Assert.Equal(checkedAt, Settings.Load().LastUpdateCheck);
+    }
+
+    [AvaloniaFact]
+    public async Task Check_for_updates_in_the_settings_menu_asks_at_once_and_says_what_it_found()
+    {
+        var folder = TestApp.Folder("site");
+        void Offer(string version) => File.WriteAllText(Path.Combine(folder, "version.json"), $$"""{"version": "{{version}}", "page": "https://127.0.0.1/"}""");
+        var site = await Site.StartAsync(folder);
+        // Checked today already: only the menu asks again.
+        Point(site.Url + "version.json", DateTime.UtcNow);
+        var window = new MainWindow();
+        window.Show();
+        var settings = window.Get<Button>("SettingsButton");
+        async Task<string?> Check(Func<bool> done)
+        {
+            var at = settings.TranslatePoint(new(settings.Bounds.Width / 2, settings.Bounds.Height / 2), window)!.Value;
+            window.MouseDown(at, MouseButton.Left);
+            window.MouseUp(at, MouseButton.Left);
+            var item = window.Get<MenuItem>("MenuCheckForUpdates");
+            Assert.Equal(("Check for updates", true), (item.Header, ((MenuFlyout)settings.Flyout!).IsOpen));
+            item.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+            settings.Flyout.Hide();
+            for (int i = 0; i < 100 && !done(); i++) await Task.Delay(100);
+            return window.Get<TextBlock>("ToastText").Text;
+        }
+        Offer("9.9.0");
+        await Check(() => window.OwnedWindows.Count > 0);
+        Assert.Equal("A newer version is out", window.OwnedWindows.Single().Title);
+        window.OwnedWindows.Single().Close();
+        Offer(Edition.Version.ToString());
+        Assert.Equal($"PDF Tool {Edition.Version} is the latest version", await Check(() => window.Get<TextBlock>("ToastText").Text!.StartsWith("PDF Tool")));
+        site.Dispose();
+        Assert.StartsWith("Couldn't reach the website to check for updates: ", await Check(() => window.Get<TextBlock>("ToastText").Text!.StartsWith("Couldn't")));
     }
 
     [AvaloniaFact]
