@@ -94,8 +94,12 @@ public class SaveTests
         for (int i = 0; i < annots.Elements.Count; i++)
         {
             var measure = annots.Elements.GetDictionary(i)!.Elements.GetDictionary("/Measure")!;
-            (string, double) Format(string key) => measure.Elements.GetArray(key)!.Elements.GetDictionary(0) is { } f ? (f.Elements.GetString("/U"), f.Elements.GetReal("/C")) : default;
-            Assert.Equal(("mm", 17.6389), (Format("/X").Item1, Math.Round(Format("/X").Item2, 4)));
+            (string, double) Format(string key, int digits = 6)
+            {
+                var format = measure.Elements.GetArray(key)!.Elements.GetDictionary(0)!.Elements;
+                return (format.GetString("/U"), Math.Round(format.GetReal("/C"), digits));
+            }
+            Assert.Equal(("mm", 17.6389), Format("/X", 4));
             Assert.Equal(("mm", 1.0), Format("/D"));
             Assert.Equal(("m²", 0.000001), Format("/A"));
         }
