@@ -382,8 +382,8 @@ public static class MarkupPdf
     {
         var stroke = path.Width > 0;
         content.Append("q ").Append(Colour(path.Stroke)).Append(" RG ").Append(Colour(path.Fill ?? path.Stroke)).Append(" rg ");
-        var (fill, alpha) = ((path.Fill ?? path.Stroke).A, path.Stroke.A);
-        if (fill < 255 || alpha < 255) content.Append(Alpha(doc, page, fill, alpha)).Append(" gs ");
+        var (fillAlpha, strokeAlpha) = ((path.Fill ?? path.Stroke).A, path.Stroke.A);
+        if (fillAlpha < 255 || strokeAlpha < 255) content.Append(Alpha(doc, page, fillAlpha, strokeAlpha)).Append(" gs ");
         content.Append(SampleCanvas.N(path.Width)).Append(" w ").Append(path.Dash.Length > 0 ? "0 J" : "1 J 1 j")
             .Append(" [").Append(string.Join(" ", path.Dash.Select(SampleCanvas.N))).Append("] 0 d\n");
         for (int i = 0; i < path.Points.Length; i++)

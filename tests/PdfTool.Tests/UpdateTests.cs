@@ -12,6 +12,10 @@ public class UpdateTests
     private static void Point(string url, DateTime? lastCheck) =>
         new Settings { UpdateUrl = url, LastUpdateCheck = lastCheck }.Save();
 
+    /// <summary>Writes the website's version file into folder, naming version as the newest.</summary>
+    private static void Offer(string folder, string version) =>
+        File.WriteAllText(Path.Combine(folder, "version.json"), $$"""{"version": "{{version}}", "page": "https://127.0.0.1/"}""");
+
     [AvaloniaFact]
     public async Task A_newer_version_on_the_website_is_offered_once_a_day()
     {
@@ -46,8 +50,7 @@ public class UpdateTests
     public async Task Check_for_updates_in_the_settings_menu_asks_at_once_and_says_what_it_found()
     {
         var folder = TestApp.Folder("site");
-        void Offer(string version) => File.WriteAllText(Path.Combine(folder, "version.json"), $$"""{"version": "{{version}}", "page": "https://127.0.0.1/"}""");
-        var site = await Site.StartAsync(folder);
+        using var site = await Site.StartAsync(folder);
         // Checked today already: only the menu asks again.
         Point(site.Url + "version.json", DateTime.UtcNow);
         var window = new MainWindow();
@@ -65,11 +68,11 @@ public class UpdateTests
             for (int i = 0; i < 100 && !done(); i++) await Task.Delay(100);
             return window.Get<TextBlock>("ToastText").Text;
         }
-        Offer("9.9.0");
+        Offer(folder, "9.9.0");
         await Check(() => window.OwnedWindows.Count > 0);
         Assert.Equal("A newer version is out", window.OwnedWindows.Single().Title);
         window.OwnedWindows.Single().Close();
-        Offer(Edition.Version.ToString());
+        Offer(folder, Edition.Version.ToString());
         Assert.Equal($"PDF Tool {Edition.Version} is the latest version", await Check(() => window.Get<TextBlock>("ToastText").Text!.StartsWith("PDF Tool")));
         site.Dispose();
         Assert.StartsWith("Couldn't reach the website to check for updates: ", await Check(() => window.Get<TextBlock>("ToastText").Text!.StartsWith("Couldn't")));
@@ -79,7 +82,7 @@ public class UpdateTests
     public async Task The_same_version_or_no_website_shows_nothing()
     {
         var folder = TestApp.Folder("site");
-        File.WriteAllText(Path.Combine(folder, "version.json"), $$"""{"version": "{{Edition.Version}}", "page": "https://127.0.0.1/"}""");
+        Offer(folder, Edition.Version.ToString());
         string url;
         using (var site = await Site.StartAsync(folder))
         {
