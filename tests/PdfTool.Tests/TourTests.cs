@@ -1,3 +1,7 @@
+using Avalonia;
+using Avalonia.Media.Imaging;
+using Avalonia.Platform;
+
 namespace PdfTool.Tests;
 
 public class TourTests
@@ -13,6 +17,14 @@ public class TourTests
             Assert.True(new FileInfo(Path.Combine(folder, shot + ".png")).Length > 10_000, shot);
         foreach (var sample in new[] { "Sample house.pdf", "line-types.pdf", "Building permit application.pdf" })
             Assert.True(File.Exists(Path.Combine(folder, "..", sample)), sample);
+        // The count step's bays are red rings 0.3 m across at 1:50, not dots: count the page's red pixels.
+        using var count = new Bitmap(Path.Combine(folder, "04-count.png"));
+        var (width, pixels) = (count.PixelSize.Width, new byte[count.PixelSize.Width * count.PixelSize.Height * 4]);
+        unsafe { fixed (byte* data = pixels) count.CopyPixels(new PixelRect(count.PixelSize), (IntPtr)data, pixels.Length, width * 4); }
+        var (r, b) = count.Format == PixelFormat.Rgba8888 ? (0, 2) : (2, 0);
+        var red = Enumerable.Range(0, pixels.Length / 4).Count(i => i % width > 230
+            && pixels[i * 4 + r] > 180 && pixels[i * 4 + 1] < 120 && pixels[i * 4 + b] < 120);
+        Assert.True(red > 200, $"{red} red pixels");
     }
 
     [AvaloniaFact]
