@@ -123,7 +123,7 @@ public partial class MainWindow : Window
                 new Setter(Decorator.PaddingProperty, new Thickness(12, 0, 4, 0)),
                 new Setter(Border.CornerRadiusProperty, new CornerRadius(7, 7, 0, 0)),
                 new Setter(Layoutable.VerticalAlignmentProperty, VerticalAlignment.Bottom),
-                new Setter(Border.BackgroundProperty, new ImmutableSolidColorBrush(0x00FFFFFF)),
+                new Setter(Border.BackgroundProperty, transparent),
                 new Setter(InputElement.CursorProperty, new Cursor(StandardCursorType.Hand)),
             }
         });
@@ -145,7 +145,7 @@ public partial class MainWindow : Window
         {
             Setters =
             {
-                new Setter(TemplatedControl.BackgroundProperty, new ImmutableSolidColorBrush(0x00FFFFFF)),
+                new Setter(TemplatedControl.BackgroundProperty, transparent),
                 new Setter(TemplatedControl.BorderThicknessProperty, new Thickness(0)),
                 new Setter(TemplatedControl.PaddingProperty, new Thickness(0)),
                 new Setter(Layoutable.WidthProperty, 22.0),

@@ -4,7 +4,6 @@ using System.Collections.Immutable;
 using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
-using System.Runtime.InteropServices;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
@@ -22,13 +21,13 @@ public partial class MainWindow : Window
     /// Post-increments the sample's id counter, so each field gets a distinct id; id is passed by
     /// ref so the increment persists to the caller's copy.
     /// </summary>
-    private static void SampleField(List<Markup> fields, ref int id, PdfTool.Pdf.FieldType type, string name, Point a, Point b,
+    private static void SampleField(List<Markup> fields, ref int id, FieldType type, string name, Point a, Point b,
         params string[] options)
-        => fields.Add(new PdfTool.Pdf.Markup(
+        => fields.Add(new Markup(
             id++, MarkupKind.Field, a, b, Colors.Black, 0.75, "", 11.0, null, null,
             FillStyle.Stroke, 8.0, MarkupFont.Helvetica, null,
             MarkupStatus.None, LineEnd.ClosedArrow, 0, null,
-            new PdfTool.Pdf.FormField(type, name, options, false, "", "", false),
+            new FormField(type, name, options, false, "", "", false),
             false, null, LineType.Solid));
 
     /// <summary>
@@ -208,7 +207,7 @@ public partial class MainWindow : Window
     /// The pages with their markups drawn in, rendered at dpi (in grey when grayscale); dithering
     /// is handed to Skia as the pages are drawn out. Measured texts are left in page units.
     /// </summary>
-    internal static async Task<IReadOnlyList<SKBitmap>> RegularRenderAsync(byte[] bytes, IReadOnlyList<PageEntry> layout,
+    internal static async Task<IReadOnlyList<SKBitmap>> RenderPagesAsync(byte[] bytes, IReadOnlyList<PageEntry> layout,
         IReadOnlyDictionary<int, ImmutableList<Markup>> markups, bool grayscale, string? password, int dpi, bool dithering)
     {
         var stamped = await MarkupPdf.StampAsync(bytes, layout, markups, ImmutableDictionary<int, double>.Empty, password);

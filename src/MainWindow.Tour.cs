@@ -40,14 +40,14 @@ public partial class MainWindow : Window
     // ---- Tour: sizes the window to 1440x900 and saves a PNG of each step to <folder>. With a form file it fills
     // every field, saves, and reopens it to show that everything survived; otherwise it runs the PDF tour. ----
 
-    public async Task RunTourAsync(string folder, string? picture)
+    public async Task RunTourAsync(string folder, string? form)
     {
         Directory.CreateDirectory(folder);
         Width = 1440;
         Height = 900;
         Position = new PixelPoint(40, 40);
         await Settle(800);
-        if (picture is not null) await FormCheckAsync(folder, picture); else await TakeVisualTourAsync(folder);
+        if (form is not null) await FormCheckAsync(folder, form); else await TakeVisualTourAsync(folder);
     }
 
     private async Task FormCheckAsync(string folder, string form)
@@ -68,8 +68,8 @@ public partial class MainWindow : Window
         await Shot(folder, "form-2-filled", 1500);
         // save, then read the file back and check the values survived
         var saved = PdfEditor.Build(_doc!.Bytes, null, _layout, _markups, SaveScales(_doc));
-        var saved_path = Path.Combine(folder, "form-filled.pdf");
-        File.WriteAllBytes(saved_path, saved);
+        var savedPath = Path.Combine(folder, "form-filled.pdf");
+        File.WriteAllBytes(savedPath, saved);
         // Only fields marked Foreign are counted, because the check is about the form's own fields
         // coming back from the saved file.
         var back = MarkupPdf.Strip(saved).Markups.Values.SelectMany(l => l).Where(m => m.Field is { Foreign: true }).ToList();
@@ -83,7 +83,7 @@ public partial class MainWindow : Window
         if (back.Count != fields.Count || wrong.Count > 0)
             throw new InvalidOperationException("Fields didn't survive saving: " + string.Join(", ", wrong.Select(f => f.Markup.Field!.Name)));
         // reopen the saved file and show it again
-        await OpenFileAsync(saved_path);
+        await OpenFileAsync(savedPath);
         SetFit(FitMode.Width);
         await Settle(800);
         GoToPage(_layout.FindIndex(e => e.Source == page));

@@ -60,28 +60,28 @@ public partial class MainWindow
         {
             Font = MarkupFont.Handwriting
         };
-        var callsOut = TourMarkup(MarkupKind.Text, M(-2.4, 1.9), M(-2.4, 1.9), "#E53935", 0, "New window", 11);
+        var newWindowLabel = TourMarkup(MarkupKind.Text, M(-2.4, 1.9), M(-2.4, 1.9), "#E53935", 0, "New window", 11);
         // The collection expression spreads the lazy lineTypes sequence; it is enumerated here
         // when the markups are stored.
-        TourMarkups([callout, cloud, arrow, rectangle, text, callsOut, line, .. lineTypes]);
+        TourMarkups([callout, cloud, arrow, rectangle, text, newWindowLabel, line, .. lineTypes]);
         await Shot(folder, "02-markup");
 
         // The extras round-trip via PDF rather than coming back unchanged from memory
         var saved = PdfEditor.Build(_doc.Bytes, null, _layout, _markups, SaveScales(_doc));
         File.WriteAllBytes(Path.Combine(folder, "..", "line-types.pdf"), saved);
-        // Only the per-page markups (Item2) are checked; the page index 0 lookup falls back to
+        // Only the per-page markups are checked; the page index 0 lookup falls back to
         // null when nothing came back for that page.
-        var loaded = MarkupPdf.Strip(saved).Item2;
-        var loadedCallout = loaded.GetValueOrDefault(0)?.FirstOrDefault(
+        var loaded = MarkupPdf.Strip(saved).Markups;
+        var loadedBends = loaded.GetValueOrDefault(0)?.FirstOrDefault(
             m => m.Kind == MarkupKind.Callout)?.Bends;
         // The callout was built with exactly one bend, so any other count means the bends were
         // lost or altered in the save.
-        if (loadedCallout is not { Length: 1 })
+        if (loadedBends is not { Length: 1 })
             throw new InvalidOperationException("The callout's bend didn't survive saving");
-        var loadedLines = loaded.GetValueOrDefault(0);
+        var loadedMarkups = loaded.GetValueOrDefault(0);
         // Six non-solid lines were added: the dashed rectangle, the centre line and the four lines
         // in lineTypes. The cloud, arrow, text and callout stay solid.
-        if (loadedLines is null || loadedLines.Count(m => m.LineType != LineType.Solid) != 6)
+        if (loadedMarkups is null || loadedMarkups.Count(m => m.LineType != LineType.Solid) != 6)
             throw new InvalidOperationException("Line types didn't survive saving");
         // Sets page 0's scale before the measure step so the area and distance markups show
         // measured values rather than raw page units.
@@ -103,14 +103,14 @@ public partial class MainWindow
         {
             Fill = FillStyle.Solid
         };
-        var counted = TourMarkup(MarkupKind.Distance, M(7.05, 0.15), M(11.85, 4.95),
+        var kitchenBenches = TourMarkup(MarkupKind.Distance, M(7.05, 0.15), M(11.85, 4.95),
             "#8E24AA", 1.5, "Kitchen benches", 12, new[]
             {
                 M(7.05, 0.6), M(11.4, 0.6), M(11.4, 4.95)
             });
         // Replaces the page's markups with the measured set, so the earlier annotations drop out
         // of this shot.
-        TourMarkups([livingRoom, bedOne, counted]);
+        TourMarkups([livingRoom, bedOne, kitchenBenches]);
         // Refreshes the page UI after the markup set changes, so the screenshot reflects the
         // current page state.
         UpdatePageUi();
@@ -127,7 +127,7 @@ public partial class MainWindow
         }.Select(p => TourMarkup(MarkupKind.Rectangle, p + new Vector(-0.15, -0.15) * PlanScale, p + new Vector(0.15, 0.15) * PlanScale, "#8E24AA", 1.5));
         // Measurements are kept alongside the count markers so both appear in the count
         // screenshot.
-        TourMarkups([livingRoom, bedOne, counted, .. bays, .. bayFamilies]);
+        TourMarkups([livingRoom, bedOne, kitchenBenches, .. bays, .. bayFamilies]);
         await Shot(folder, "04-count");
 
         // Opens the markup list only when hidden, so the toggle after the shot leaves it closed.
@@ -136,23 +136,22 @@ public partial class MainWindow
         await Shot(folder, "05-markup-list");
         ToggleMarkupList();
 
-        var titleBlock = TitleBlock;
         // Positions are offsets in page units from the title block's corner, so these markups
         // follow it wherever it sits.
-        var signature = SignatureStroke(new Point(titleBlock.X + 70, titleBlock.Y + 238));
+        var signature = SignatureStroke(new Point(TitleBlock.X + 70, TitleBlock.Y + 238));
         var highlight = new Markup(_nextMarkupId++, MarkupKind.Highlight,
-            new Point(titleBlock.X + 6, titleBlock.Y + 138), new Point(titleBlock.X + 170, titleBlock.Y + 156),
+            new Point(TitleBlock.X + 6, TitleBlock.Y + 138), new Point(TitleBlock.X + 170, TitleBlock.Y + 156),
             HighlightColour, 0, "", 12, null,
-            new[] { new Point(titleBlock.X + 6, titleBlock.Y + 138), new Point(titleBlock.X + 170, titleBlock.Y + 156) },
+            new[] { new Point(TitleBlock.X + 6, TitleBlock.Y + 138), new Point(TitleBlock.X + 170, TitleBlock.Y + 156) },
             FillStyle.None, 8, MarkupFont.Standard, null, MarkupStatus.None, LineEnd.ClosedArrow, 0, null, null,
             false, null, LineType.Solid);
         var redaction = new Markup(_nextMarkupId++, MarkupKind.Redact,
-            new Point(titleBlock.X + 60, titleBlock.Y + 54), new Point(titleBlock.X + 230, titleBlock.Y + 72),
+            new Point(TitleBlock.X + 60, TitleBlock.Y + 54), new Point(TitleBlock.X + 230, TitleBlock.Y + 72),
             Colors.Black, 0, "Black", 12, null, null,
             FillStyle.None, 8, MarkupFont.Standard, null, MarkupStatus.None, LineEnd.ClosedArrow, 0, null, null,
             false, null, LineType.Solid);
         TourMarkups([signature, highlight, redaction]);
-        await ZoomTo(titleBlock);
+        await ZoomTo(TitleBlock);
         await Shot(folder, "06-ink-highlight-redact");
 
         // Form tools are switched on only for the field step and switched off again after the
@@ -163,19 +162,19 @@ public partial class MainWindow
             ApplyFormTools();
         }
         var approvedBy = new Markup(_nextMarkupId++, MarkupKind.Field,
-            new Point(titleBlock.X + 70, titleBlock.Y + 196), new Point(titleBlock.X + 240, titleBlock.Y + 212),
+            new Point(TitleBlock.X + 70, TitleBlock.Y + 196), new Point(TitleBlock.X + 240, TitleBlock.Y + 212),
             Colors.Black, 0.75, "", 10, null, null,
             FillStyle.None, 8, MarkupFont.Standard, null, MarkupStatus.None, LineEnd.ClosedArrow, 0, null,
             new FormField(FieldType.Text, "Approved by", Array.Empty<string>(), false, "", "", false),
             false, null, LineType.Solid);
         var date = new Markup(_nextMarkupId++, MarkupKind.Field,
-            new Point(titleBlock.X + 70, titleBlock.Y + 216), new Point(titleBlock.X + 160, titleBlock.Y + 232),
+            new Point(TitleBlock.X + 70, TitleBlock.Y + 216), new Point(TitleBlock.X + 160, TitleBlock.Y + 232),
             Colors.Black, 0.75, "26/10/2026", 10, null, null,
             FillStyle.None, 8, MarkupFont.Standard, null, MarkupStatus.None, LineEnd.ClosedArrow, 0, null,
             new FormField(FieldType.Date, "Date", Array.Empty<string>(), false, "", "", false),
             false, null, LineType.Solid);
         var approved = new Markup(_nextMarkupId++, MarkupKind.Field,
-            new Point(titleBlock.X + 200, titleBlock.Y + 218), new Point(titleBlock.X + 212, titleBlock.Y + 230),
+            new Point(TitleBlock.X + 200, TitleBlock.Y + 218), new Point(TitleBlock.X + 212, TitleBlock.Y + 230),
             Colors.Black, 0.75, "Yes", 10, null, null,
             FillStyle.None, 8, MarkupFont.Standard, null, MarkupStatus.None, LineEnd.ClosedArrow, 0, null,
             new FormField(FieldType.Checkbox, "Approved", Array.Empty<string>(), false, "", "", false),
@@ -187,8 +186,8 @@ public partial class MainWindow
         SetTool(Tool.Select);
         _settings.FormTools = false;
         ApplyFormTools();
-        var copied = TourMarkup(MarkupKind.Rectangle, new Point(titleBlock.X + 150, titleBlock.Y + 140),
-            new Point(titleBlock.X + 260, titleBlock.Y + 175), "#2E9E44", 2);
+        var copied = TourMarkup(MarkupKind.Rectangle, new Point(TitleBlock.X + 150, TitleBlock.Y + 140),
+            new Point(TitleBlock.X + 260, TitleBlock.Y + 175), "#2E9E44", 2);
         TourMarkups([copied]);
         // Page 0 is the source page; the check below expects exactly one copy on page 1.
         CopyToEveryPage(0, copied.Id, PageAnchor.BottomRight);
@@ -201,12 +200,12 @@ public partial class MainWindow
             throw new InvalidOperationException("Copy to every page didn't put the markup on page 2 in the same place");
         // Drops page 1's copy so later steps start without it.
         _markups = _markups.Remove(1);
-        TourMarkups([callout, cloud, arrow, rectangle, text, callsOut]);
+        TourMarkups([callout, cloud, arrow, rectangle, text, newWindowLabel]);
         SetFit(FitMode.Page);
         // Printer queries and the print dialog are only run on Windows.
         if (OperatingSystem.IsWindows())
         {
-            // These are captured as locals so BayBytes renders the document as it stands now, even
+            // These are captured as locals so PrintBytes renders the document as it stands now, even
             // after another file is opened.
             var scales = SaveScales(_doc);
             var markups = _doc.Markups;
@@ -215,27 +214,27 @@ public partial class MainWindow
             var bytes = _doc.Bytes;
             // Stamps the markups into the PDF, then attaches an output intent chosen from a 72-dpi
             // render of the same pages; dithering is passed through to that render.
-            async Task<byte[]> BayBytes(bool dithering) => OutputIntent.With(
+            async Task<byte[]> PrintBytes(bool dithering) => OutputIntent.With(
                 await MarkupPdf.StampAsync(bytes, layout, markups, scales, password),
-                OutputIntent.PolicyFor(await RegularRenderAsync(bytes, layout, markups, false, password, 72, dithering)));
-            var printers = PdfTool.Pdf.WindowsPrinter.Printers().Item1
-                .Where(PdfTool.Pdf.WindowsPrinter.CanPrintBothSides).ToList();
+                OutputIntent.PolicyFor(await RenderPagesAsync(bytes, layout, markups, false, password, 72, dithering)));
+            var printers = WindowsPrinter.Printers().Names
+                .Where(WindowsPrinter.CanPrintBothSides).ToList();
             foreach (var printer in printers)
             {
                 // Setting long-edge and then one-sided from that result checks that the side
                 // setting can be switched both ways on each printer.
-                var longEdge = PdfTool.Pdf.WindowsPrinter.WithSides(printer, PdfTool.Pdf.WindowsPrinter.DefaultSettings(printer),
+                var longEdge = WindowsPrinter.WithSides(printer, WindowsPrinter.DefaultSettings(printer),
                     PrintSides.LongEdge);
-                var oneSide = PdfTool.Pdf.WindowsPrinter.WithSides(printer, longEdge, PrintSides.One);
-                if (PdfTool.Pdf.WindowsPrinter.SidesOf(longEdge) != PrintSides.LongEdge
-                    || PdfTool.Pdf.WindowsPrinter.SidesOf(oneSide) != PrintSides.One)
+                var oneSide = WindowsPrinter.WithSides(printer, longEdge, PrintSides.One);
+                if (WindowsPrinter.SidesOf(longEdge) != PrintSides.LongEdge
+                    || WindowsPrinter.SidesOf(oneSide) != PrintSides.One)
                     throw new InvalidOperationException(printer + " didn't take two-sided printing");
                 Console.WriteLine("Two-sided checked on " + printer);
             }
             // With no two-sided printer found, the dialog falls back to the Microsoft Print to PDF
             // printer.
             var print = new PrintWindow(layout.Count, 0, true, true, true, printers.FirstOrDefault() ?? "Microsoft Print to PDF",
-                BayBytes, password, PrintSides.LongEdge);
+                PrintBytes, password, PrintSides.LongEdge);
             print.Show(this);
             // Waits for the print window to finish its preview before it is captured.
             await Settle(4000);

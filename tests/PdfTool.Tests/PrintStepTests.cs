@@ -42,10 +42,10 @@ public class PrintStepTests
     public async Task The_output_intent_follows_the_colours_of_the_render()
     {
         var plan = MainWindow.SamplePlan();
-        var grey = await MainWindow.RegularRenderAsync(plan, Plan, OnFirstPage(), false, null, 36, false);
+        var grey = await MainWindow.RenderPagesAsync(plan, Plan, OnFirstPage(), false, null, 36, false);
         Assert.Equal(2, grey.Count);
         Assert.Equal(OutputIntent.Grey, OutputIntent.PolicyFor(grey));
-        var coloured = await MainWindow.RegularRenderAsync(plan, Plan, OnFirstPage(RedBox), false, null, 36, true);
+        var coloured = await MainWindow.RenderPagesAsync(plan, Plan, OnFirstPage(RedBox), false, null, 36, true);
         Assert.Equal(OutputIntent.Colour, OutputIntent.PolicyFor(coloured));
         using var doc = PdfReader.Open(new MemoryStream(OutputIntent.With(plan, OutputIntent.Colour)), PdfDocumentOpenMode.Import);
         var intent = doc.Internals.Catalog.Elements.GetArray("/OutputIntents")!.Elements.GetDictionary(0)!;
